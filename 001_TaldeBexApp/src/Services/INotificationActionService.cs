@@ -1,0 +1,7 @@
+namespace TaldeBex.App.Services
+{
+    public interface INotificationActionService
+    {
+        void TriggerAction(string action);
+    }
+}

@@ -1,0 +1,10 @@
+using TaldeBex.App.Models;
+using System;
+
+namespace TaldeBex.App.Services
+{
+    public interface IPushNotificationActionService : INotificationActionService
+    {
+        event EventHandler<PushAction> ActionTriggered; 
+    }
+}
