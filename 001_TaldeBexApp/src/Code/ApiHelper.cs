@@ -154,18 +154,7 @@ namespace TaldeBex.App.Code
                     // Update club settings cache
                     if (clubId != null && BaseContentPage.BrandedApp == null)
                     {
-                        var club = await Get("/club/settings?clubId=" + clubId, authToken);
-                        club.TryGetValue("data", out var value);
-                        if (value != null)
-                        {
-                            var clubSettings = JsonConvert.DeserializeObject<DataObjects.ClubSettings>(value.ToString());
-                            // The cache is updated only when the returned settings belong to the
-                            // club just logged in to.
-                            if (clubSettings?.ClubId == clubId)
-                            {
-                                ClubSettingsService.UpdateCache(clubSettings);
-                            }
-                        }
+                        await UpdateClubSettingsCache(clubId, authToken);
                     }
 
                     ((MainApp) Application.Current).MemberArea();
@@ -174,6 +163,22 @@ namespace TaldeBex.App.Code
 
             // Null means success. Any other value is text to show the user.
             return errorText;
+        }
+
+        public static async Task UpdateClubSettingsCache(string clubId, string authToken)
+        {
+            var club = await Get("/club/settings?clubId=" + clubId, authToken);
+            club.TryGetValue("data", out var value);
+            if (value != null)
+            {
+                var clubSettings = JsonConvert.DeserializeObject<DataObjects.ClubSettings>(value.ToString());
+                // The cache is updated only when the returned settings belong to the
+                // club just logged in to or selected.
+                if (clubSettings?.ClubId == clubId)
+                {
+                    ClubSettingsService.UpdateCache(clubSettings);
+                }
+            }
         }
 
         public static async Task<string> Register(string firstName, string lastName, string email, string phone, string clubUrlName)
