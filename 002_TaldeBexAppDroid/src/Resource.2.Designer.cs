@@ -8,6 +8,18 @@ namespace TaldeBex.App.Droid
 			{
 			}
 		}
+		public class Drawable
+		{
+			public const int icon = 2131230720;
+
+			static Drawable()
+			{
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+
+			private Drawable()
+			{ }
+		}
 		public class Xml
 		{
 			public const int image_share_filepaths = 2131820544;

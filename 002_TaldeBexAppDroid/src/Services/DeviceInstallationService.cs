@@ -6,7 +6,6 @@ using TaldeBex.App.Droid.Services;
 using TaldeBex.App.Models;
 using TaldeBex.App.Services;
 using TaldeBex.App.Views;
-using TaldeBex.App.Views.System;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 

@@ -4,7 +4,6 @@ using Android.Media;
 using Android.OS;
 using TaldeBex.App.Services;
 using TaldeBex.App.Views;
-using TaldeBex.App.Views.System;
 using Firebase.Messaging;
 using Xamarin.Essentials;
 using Xamarin.Forms;
