@@ -63,7 +63,7 @@ namespace StandIn
         {
             var web = Web;
             text.AppendLine($"    web view: {web?.Url ?? "(loading)"}");
-            var html = Regex.Replace(web?.Html ?? "", "<(script|style)[^>]*>.*?</\\1>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+            var html = Regex.Replace(web?.Html ?? "", "<(script|style|title)[^>]*>.*?</\\1>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase);
             foreach (var line in Regex.Replace(html, "<[^>]+>", "\n").Split('\n').Select(l => WebUtility.HtmlDecode(l).Trim()).Where(l => l.Length > 0))
                 text.AppendLine("    | " + line);
             var links = Links();
