@@ -176,8 +176,11 @@ public class ClubServer : IAsyncDisposable
                 old = Tokens.FirstOrDefault(t => t.Refresh == refresh);
                 if (old != null) Tokens.Remove(old);
             }
-            var member = FindMember(old?.Email);
-            if (member == null) return Results.StatusCode(401);
+            if (old == null) return Results.StatusCode(401);
+            // A refresh token whose member is gone, or is not the one named, gets no new tokens.
+            var member = FindMember(old.Email);
+            if (member == null || !string.Equals(member.Email, form["username"], StringComparison.OrdinalIgnoreCase))
+                return Messages("Sorry that username cannot be found.");
             return IssueTokens(member, form);
         });
 

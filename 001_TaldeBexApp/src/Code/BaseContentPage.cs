@@ -287,7 +287,7 @@ namespace TaldeBex.App.Code
 
                 if (authExpiryDate < DateTime.UtcNow && !retrying)
                 {
-                    await EnsureValidToken(true);       // Retry on failure - eg. when app resuming and network has not yet restored
+                    return await EnsureValidToken(true);       // Retry on failure - eg. when app resuming and network has not yet restored
                 }
             }
 
