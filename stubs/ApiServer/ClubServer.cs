@@ -80,6 +80,8 @@ public class ClubServer : IAsyncDisposable
         TokenLifetime = tokenLifetime;
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
+        // Answers keep the property names as the app's data objects spell them.
+        builder.Services.ConfigureHttpJsonOptions(options => options.SerializerOptions.PropertyNamingPolicy = null);
         builder.WebHost.UseUrls(apiUrl, webUrl);
         app = builder.Build();
         MapApi();

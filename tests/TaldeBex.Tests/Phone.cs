@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using Android.App;
 using Android.Content;
 using ApiServer;
@@ -63,16 +64,35 @@ namespace TaldeBex.Tests
 
         public void ShowsPage<T>() => Assert.True(MainThread.WaitFor(() => Screen.Page is T), "Waited for " + typeof(T).Name + " on:\n" + Screen.Render());
 
-        /// <summary>Logs in through the login and password pages, as the member would.</summary>
-        public Phone Login(string email = "ann@example.com", string password = "rowing1")
+        /// <summary>Types the email on the login page and taps Login, as the member would.</summary>
+        public Phone ToPasswordPage(string email)
         {
             Shows("<Login>");
             Screen.Type("Email", email);
             Screen.Tap("Login");
             Shows("Password:");
+            return this;
+        }
+
+        /// <summary>Logs in through the login and password pages.</summary>
+        public Phone Login(string email = "ann@example.com", string password = "rowing1")
+        {
+            ToPasswordPage(email);
             Screen.Type("Password", password);
             Screen.Tap("Login");
             return this;
+        }
+
+        /// <summary>
+        /// Lets the access token run out, on the server and in the app's cache, with the app's
+        /// ten-minute interval between token checks passed too.
+        /// </summary>
+        public void ExpireToken()
+        {
+            typeof(BaseContentPage).GetField("nextAuthenticationCheckDue", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue);
+            var past = DateTime.UtcNow.AddMinutes(-1);
+            Server.Tokens[0] = Server.Tokens[0] with { ValidTo = past };
+            SecureStorage.SetAsync("authexpiry", past.ToString()).Wait();
         }
 
         /// <summary>Logs in and waits for the member area page to be loaded from the server.</summary>
