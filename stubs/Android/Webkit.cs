@@ -42,7 +42,7 @@ namespace Android.Webkit
         Android.Net.Uri Url { get; }
     }
 
-    class WebResourceRequest : IWebResourceRequest
+    public class WebResourceRequest : IWebResourceRequest
     {
         public WebResourceRequest(string url) { Url = Android.Net.Uri.Parse(url); }
         public Android.Net.Uri Url { get; }

@@ -46,6 +46,8 @@ namespace TaldeBex.Tests
             Connectivity.NetworkAccess = NetworkAccess.Internet;
             Android.Gms.Common.GoogleApiAvailability.Availability = Android.Gms.Common.ConnectionResult.Success;
             Browser.Opened.Clear();
+            Android.Webkit.WebView.Timeout = TimeSpan.FromSeconds(30);
+            Android.Provider.Settings.Secure.PutString(null, Android.Provider.Settings.Secure.AndroidId, "device-1");
             Context.StartedIntents.Clear();
             NotificationManager.Posted.Clear();
             MainThread.Errors.Clear();
@@ -87,12 +89,12 @@ namespace TaldeBex.Tests
         /// Lets the access token run out, on the server and in the app's cache, with the app's
         /// ten-minute interval between token checks passed too.
         /// </summary>
-        public void ExpireToken()
+        public void ExpireToken(double cachedMinutesLeft = -1)
         {
             typeof(BaseContentPage).GetField("nextAuthenticationCheckDue", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue);
             var past = DateTime.UtcNow.AddMinutes(-1);
             Server.Tokens[0] = Server.Tokens[0] with { ValidTo = past };
-            SecureStorage.SetAsync("authexpiry", past.ToString()).Wait();
+            SecureStorage.SetAsync("authexpiry", DateTime.UtcNow.AddMinutes(cachedMinutesLeft).ToString()).Wait();
         }
 
         /// <summary>Logs in and waits for the member area page to be loaded from the server.</summary>
