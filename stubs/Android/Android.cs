@@ -43,10 +43,7 @@ namespace Android.Net
         Uri(System.Uri uri) { this.uri = uri; }
 
         public static Uri Parse(string uriString) => new Uri(new System.Uri(uriString, UriKind.Absolute));
-        public string Scheme => uri.Scheme;
         public string Host => uri.Host;
-        public string Path => uri.AbsolutePath;
-        public string Query => uri.Query.TrimStart('?');
         public override string ToString() => uri.OriginalString;
     }
 }

@@ -114,9 +114,6 @@ namespace Android.Webkit
 
         public string Url { get; private set; }
         public string Html { get; private set; }
-        public int Progress { get; private set; }
-        /// <summary>The load in progress, for tests to wait on.</summary>
-        public Task Loading { get; private set; } = Task.CompletedTask;
 
         public void SetWebViewClient(WebViewClient client) => WebViewClient = client;
         public void SetWebChromeClient(WebChromeClient client) => WebChromeClient = client;
@@ -126,7 +123,7 @@ namespace Android.Webkit
         public void LoadUrl(string url)
         {
             history.Add(url);
-            Loading = Fetch(url);
+            Fetch(url);
         }
 
         public bool CanGoBack() => history.Count > 1;
@@ -136,7 +133,7 @@ namespace Android.Webkit
             if (CanGoBack())
             {
                 history.RemoveAt(history.Count - 1);
-                Loading = Fetch(history[history.Count - 1]);
+                Fetch(history[history.Count - 1]);
             }
         }
 
@@ -156,7 +153,7 @@ namespace Android.Webkit
             var request = new WebResourceRequest(url);
             // Android asks for each request off the main thread.
             WebViewClient.ShouldInterceptRequest(this, request);
-            MainThread.Post(() => Report(10));
+            MainThread.Post(() => WebChromeClient.OnProgressChanged(this, 10));
             try
             {
                 var message = new HttpRequestMessage(HttpMethod.Get, url);
@@ -169,7 +166,7 @@ namespace Android.Webkit
                     {
                         Url = url;
                         Html = html;
-                        Report(100);
+                        WebChromeClient.OnProgressChanged(this, 100);
                         WebViewClient.OnPageFinished(this, url);
                     });
                 }
@@ -182,11 +179,5 @@ namespace Android.Webkit
                 MainThread.Invoke(() => WebViewClient.OnReceivedError(this, request, new WebResourceError(code, e.Message)));
             }
         });
-
-        void Report(int progress)
-        {
-            Progress = progress;
-            WebChromeClient.OnProgressChanged(this, progress);
-        }
     }
 }

@@ -117,11 +117,18 @@ public class ClubServer : IAsyncDisposable
         Console.WriteLine($"[mail to {to}] {subject}: {body}");
     }
 
+    static string Bearer(HttpRequest request)
+    {
+        var header = request.Headers.Authorization.ToString();
+        return header.StartsWith("Bearer ") ? header.Substring(7) : null;
+    }
+
+    static string RegistrationKey(string email, string clubUrlName) => email?.ToLowerInvariant() + "|" + clubUrlName;
+
     /// <summary>A valid access token from the Authorization header or the CRAuth cookie, or null.</summary>
     Token ValidToken(HttpRequest request)
     {
-        var header = request.Headers.Authorization.ToString();
-        var access = header.StartsWith("Bearer ") ? header.Substring(7) : request.Cookies["CRAuth"];
+        var access = Bearer(request) ?? request.Cookies["CRAuth"];
         lock (sync) return Tokens.FirstOrDefault(t => t.Access == access && t.ValidTo > DateTime.UtcNow);
     }
 
@@ -170,8 +177,7 @@ public class ClubServer : IAsyncDisposable
         app.MapPost("/api/token/refreshloginsecure", async (HttpRequest request) =>
         {
             var form = await request.ReadFormAsync();
-            var header = request.Headers.Authorization.ToString();
-            var refresh = header.StartsWith("Bearer ") ? header.Substring(7) : null;
+            var refresh = Bearer(request);
             Token old;
             lock (sync)
             {
@@ -254,7 +260,7 @@ public class ClubServer : IAsyncDisposable
             if (FindMember(email)?.Memberships.Any(m => m.ClubId == club.Id) == true)
                 return Messages("This email address is already registered with " + club.Name + ".");
             var registration = new Registration(form["firstName"], form["lastName"], email, form["phone"], club.UrlName, NewPassword());
-            lock (sync) Registrations[email.ToLowerInvariant() + "|" + club.UrlName] = registration;
+            lock (sync) Registrations[RegistrationKey(email, club.UrlName)] = registration;
             SendMail(email, "Confirm your registration with " + club.Name, "Your confirmation password is " + registration.Password);
             return Results.Json(new { success = true });
         });
@@ -265,12 +271,12 @@ public class ClubServer : IAsyncDisposable
             var club = FindClub(form["clubUrlName"]);
             string email = form["email"];
             Registration registration;
-            lock (sync) Registrations.TryGetValue(email?.ToLowerInvariant() + "|" + club?.UrlName, out registration);
+            lock (sync) Registrations.TryGetValue(RegistrationKey(email, club?.UrlName), out registration);
             if (registration == null) return Messages("Sorry, no registration was found for this email address.");
             if (registration.Password != form["password"]) return Messages("Sorry, the confirmation password is not correct.");
             lock (sync)
             {
-                Registrations.Remove(email.ToLowerInvariant() + "|" + club.UrlName);
+                Registrations.Remove(RegistrationKey(email, club.UrlName));
                 var member = FindMember(email);
                 if (member == null)
                 {
