@@ -16,6 +16,7 @@ using Xamarin.Forms;
 namespace TaldeBex.App.Droid
 {
     [Activity(Label = "TaldeBex", Icon = "@drawable/icon", MainLauncher = true, LaunchMode = LaunchMode.SingleTop)]
+    [IntentFilter(new[] { Intent.ActionView }, Categories = new[] { Intent.CategoryDefault, Intent.CategoryBrowsable }, DataScheme = "https", DataHost = "mapp.sportsclub.example")]
     public class MainActivity : Xamarin.Forms.Platform.Android.FormsAppCompatActivity
     {
         /// <summary>The page's file chooser callback, waiting for the chooser's result.</summary>

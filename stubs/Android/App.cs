@@ -68,7 +68,12 @@ namespace Android.App
             Console.WriteLine("[phone] started for result " + requestCode + ": " + intent.Action);
         }
 
-        public void RunOnUiThread(Action action) => MainThread.Post(action);
+        /// <summary>Runs the action at once on the main thread, else queues it there.</summary>
+        public void RunOnUiThread(Action action)
+        {
+            if (MainThread.IsMain) action();
+            else MainThread.Post(action);
+        }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -92,6 +97,8 @@ namespace Android.App
         public IntentFilterAttribute(string[] actions) { Actions = actions; }
         public string[] Actions { get; }
         public string[] Categories { get; set; }
+        public string DataScheme { get; set; }
+        public string DataHost { get; set; }
     }
 
     public enum NotificationImportance { Default = 3, High = 4 }

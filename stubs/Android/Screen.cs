@@ -1,8 +1,10 @@
 // Part of the Android stand-in: a small touch-screen helper for the launcher and the tests. It
 // lists what the page on top shows, types into entries, taps buttons, ticks check boxes and
-// presses back, all on the main thread.
+// presses back, all on the main thread. It shows each button's colours and the window's brightness
+// while the window overrides it.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -50,14 +52,25 @@ namespace StandIn
                     case Label label when !string.IsNullOrEmpty(label.Text): text.AppendLine("    " + label.Text); break;
                     case Image image: text.AppendLine($"    (image {(image.Source as FileImageSource)?.File ?? image.Source?.ToString()})"); break;
                     case Entry entry: text.AppendLine($"[{++number}] {entry.Placeholder}: {(entry.IsPassword ? new string('*', entry.Text?.Length ?? 0) : entry.Text)}_"); break;
-                    case Button button: text.AppendLine($"[{++number}] <{button.Text}>"); break;
+                    case Button button: text.AppendLine($"[{++number}] <{button.Text}> ({Hex(button.TextColor)} on {Hex(button.BackgroundColor)})"); break;
                     case CheckBox box: text.AppendLine($"[{++number}] [{(box.IsChecked ? "x" : " ")}]"); break;
                     case WebView _: AppendWeb(text); break;
                 }
             }
             if (activity.Prompt != null) text.AppendLine($"?? {activity.Prompt.Title}: {activity.Prompt.Message}");
+            var window = activity.Window.Attributes;
+            var keptOn = window.Flags.HasFlag(Android.Views.WindowManagerFlags.KeepScreenOn);
+            if (window.ScreenBrightness >= 0 || keptOn)
+                text.AppendLine(string.Format(CultureInfo.InvariantCulture, "    (screen brightness {0}, {1})",
+                    window.ScreenBrightness < 0 ? "as the system's" : window.ScreenBrightness.ToString("0.00", CultureInfo.InvariantCulture), keptOn ? "kept on" : "not kept on"));
             return text.ToString();
         });
+
+        /// <summary>A colour as #RRGGBB, with the alpha first when it isn't opaque.</summary>
+        static string Hex(Color color) => color.IsDefault ? "default"
+            : "#" + (color.A < 1 ? Byte(color.A) : "") + Byte(color.R) + Byte(color.G) + Byte(color.B);
+
+        static string Byte(double value) => ((int)Math.Round(value * 255)).ToString("X2");
 
         void AppendWeb(StringBuilder text)
         {

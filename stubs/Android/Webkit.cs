@@ -157,7 +157,8 @@ namespace Android.Webkit
             try
             {
                 var message = new HttpRequestMessage(HttpMethod.Get, url);
-                message.Headers.Add("Cookie", Cookies.GetCookieHeader(new Uri(url)));
+                var cookies = Cookies.GetCookieHeader(new Uri(url));
+                if (cookies.Length > 0) message.Headers.Add("Cookie", cookies);
                 using (var cancel = new System.Threading.CancellationTokenSource(Timeout))
                 {
                     var response = await http.SendAsync(message, cancel.Token);

@@ -101,6 +101,9 @@ public class ClubServer : IAsyncDisposable
         return server;
     }
 
+    /// <summary>Completes when the host shuts down (Ctrl+C or SIGTERM).</summary>
+    public Task WaitForShutdownAsync() => app.WaitForShutdownAsync();
+
     public ValueTask DisposeAsync() => app.DisposeAsync();
 
     static string NewSecret(int bytes = 32) => Convert.ToBase64String(RandomNumberGenerator.GetBytes(bytes)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
@@ -296,7 +299,8 @@ public class ClubServer : IAsyncDisposable
             var member = FindMember(form["username"]);
             if (member == null) return Results.Json(new { userId = "", hasPassword = false });
             var hasPassword = !string.IsNullOrEmpty(member.Password);
-            if (!hasPassword) SendOneTimePassword(member);
+            // A one-time password still pending (from a reset, say) is kept, not replaced.
+            if (!hasPassword && member.OneTimePassword == null) SendOneTimePassword(member);
             return Results.Json(new { userId = member.Memberships.FirstOrDefault()?.MemberId ?? member.Email, hasPassword });
         });
 
@@ -346,7 +350,12 @@ public class ClubServer : IAsyncDisposable
         });
 
         app.MapGet("/payments", (HttpRequest request) =>
-            ValidToken(request) == null ? Results.Text("Not authorized", statusCode: 401) : Page("Payments", "<p>Nothing is due today.</p>"));
+        {
+            var token = ValidToken(request);
+            if (token == null) return Results.Text("Not authorized", statusCode: 401);
+            var due = FindMember(token.Email).Memberships.FirstOrDefault(m => m.ClubId == token.ClubId)?.AmountDue ?? 0;
+            return Page("Payments", "<p>Amount due: " + due.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + "</p>");
+        });
 
         app.MapGet("/c/{club}/terms", (string club) =>
             FindClub(club) is Club found ? Page(found.Name + " terms and conditions", "<p>The terms of " + Encode(found.Name) + ".</p>") : Results.NotFound());

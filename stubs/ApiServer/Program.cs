@@ -8,4 +8,4 @@ var seed = Seed.Load(Option("--seed", Path.Combine(AppContext.BaseDirectory, "se
 await using var server = await ClubServer.StartAsync(seed, TimeSpan.FromMinutes(double.Parse(Option("--token-minutes", "60"))),
     Option("--api", "http://127.0.0.1:5080"), Option("--web", "http://127.0.0.1:5081"));
 Console.WriteLine($"API at {server.ApiUrl}, web pages at {server.BaseUrl}; Ctrl+C stops.");
-await Task.Delay(Timeout.Infinite);
+await server.WaitForShutdownAsync();

@@ -194,8 +194,9 @@ namespace TaldeBex.Tests
             Assert.True(MainThread.WaitFor(() => window.Attributes.ScreenBrightness == 128 / 255f && window.Attributes.Flags == 0));
             Bridge(phone, "setMaxBrightness");
             Assert.True(MainThread.WaitFor(Full));
-            phone.Activity.Pause();
-            Assert.True(MainThread.WaitFor(() => !Full()));
+            // Opened by a link: paused and resumed in one step, the sleep's reset runs before Init reads the window.
+            phone.Activity.Deliver(new Intent(Intent.ActionView, Android.Net.Uri.Parse(phone.Server.BaseUrl + "/c/riverside/terms")));
+            Assert.True(MainThread.WaitFor(() => window.Attributes.ScreenBrightness == 128 / 255f && window.Attributes.Flags == 0));
         }
 
         [Fact]

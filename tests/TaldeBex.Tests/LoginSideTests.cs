@@ -63,7 +63,7 @@ namespace TaldeBex.Tests
             phone.Screen.Tap("Reset Password");
             phone.Shows("An email has been sent to you with a one-time password");
             Assert.Null(phone.Server.Data.Members[0].Password);
-            phone.Screen.Type("Password", phone.LastMail("ann@example.com"));
+            phone.Screen.Type("Password", Assert.Single(phone.Server.Outbox).Body.Split(' ').Last());
             phone.Screen.Tap("Login");
             phone.Shows("Welcome Ms Ann Oar");
         }
@@ -100,18 +100,25 @@ namespace TaldeBex.Tests
         [Fact]
         public void MemberAreaLinksLoadUnderBaseUrlOrWhitelistOthersOpenTheBrowserAndBackGoesBack()
         {
-            using var phone = new Phone().Start().LoginToMemberArea();
-            Assert.EndsWith("/MemberArea?TALDEBEX-SOURCE=mobileapp", phone.Screen.Web.Url);
+            using (var phone = new Phone().Start().LoginToMemberArea())
+            {
+                Assert.EndsWith("/MemberArea?TALDEBEX-SOURCE=mobileapp", phone.Screen.Web.Url);
 
-            phone.Screen.Web.FollowLink("https://www.example.org/");
+                phone.Screen.Web.FollowLink("https://www.example.org/");
+                Assert.True(MainThread.WaitFor(() => Browser.Opened.Contains("https://www.example.org/")));
+                phone.Screen.Web.FollowLink(phone.Server.ApiUrl + "/payments");
+                phone.Shows("Amount due: 12.50");
+                phone.Screen.Web.FollowLink(phone.Server.BaseUrl + "/c/riverside/terms");
+                phone.Shows("The terms of Riverside Rowing Club.");
+                phone.Screen.Back();
+                phone.Shows("Amount due: 12.50");
+                Assert.Single(Browser.Opened);
+            }
+            // Hillview whitelists no links, so an outside link opens the browser there too.
+            using var hillview = new Phone(branded: "hillview").Start().LoginToMemberArea();
+            Assert.Equal("", hillview.Cache("LinkWhitelist"));
+            hillview.Screen.Web.FollowLink("https://www.example.org/");
             Assert.True(MainThread.WaitFor(() => Browser.Opened.Contains("https://www.example.org/")));
-            phone.Screen.Web.FollowLink(phone.Server.ApiUrl + "/payments");
-            phone.Shows("Nothing is due today.");
-            phone.Screen.Web.FollowLink(phone.Server.BaseUrl + "/c/riverside/terms");
-            phone.Shows("The terms of Riverside Rowing Club.");
-            phone.Screen.Back();
-            phone.Shows("Nothing is due today.");
-            Assert.Single(Browser.Opened);
         }
 
         [Fact]

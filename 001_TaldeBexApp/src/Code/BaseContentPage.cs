@@ -200,7 +200,7 @@ namespace TaldeBex.App.Code
         {
             List<string> linkWhitelist = new List<string>();
             string strWhitelist = await GetFromCache("LinkWhitelist");
-            if (strWhitelist != null)
+            if (!string.IsNullOrEmpty(strWhitelist))
             {
                 linkWhitelist = strWhitelist.Split(",").ToList();
             }
