@@ -11,13 +11,13 @@ namespace Android.OS
 {
     public class Bundle { }
 
-    public enum BuildVersionCodes { Lollipop = 21, O = 26, Tiramisu = 33 }
+    public enum BuildVersionCodes { O = 26, Tiramisu = 33 }
 
     public static class Build
     {
         public static class VERSION
         {
-            public static BuildVersionCodes SdkInt { get; set; } = BuildVersionCodes.Tiramisu;
+            public static BuildVersionCodes SdkInt { get; } = BuildVersionCodes.Tiramisu;
         }
     }
 
@@ -54,7 +54,7 @@ namespace Android.Provider
 
     public static class Settings
     {
-        /// <summary>Values the launcher or a test may change, as the phone's settings would.</summary>
+        /// <summary>The phone's system settings: the screen brightness, at 128 of 255.</summary>
         public static class System
         {
             public const string ScreenBrightness = "screen_brightness";
@@ -65,8 +65,6 @@ namespace Android.Provider
                 lock (values)
                     return values.TryGetValue(name, out var value) ? value : throw new ArgumentException("Setting not found: " + name);
             }
-
-            public static void PutInt(ContentResolver resolver, string name, int value) { lock (values) values[name] = value; }
         }
 
         public static class Secure
@@ -91,7 +89,7 @@ namespace Android.Provider
 namespace Android.Content
 {
     [Flags]
-    public enum ActivityFlags { GrantReadUriPermission = 1, NewTask = 0x10000000 }
+    public enum ActivityFlags { GrantReadUriPermission = 1 }
 
     public class ContentResolver { }
 
@@ -184,7 +182,7 @@ namespace Android.Content
     namespace PM
     {
         public class PackageManager { }
-        public enum LaunchMode { Multiple, SingleTop }
+        public enum LaunchMode { SingleTop = 1 }
     }
 }
 

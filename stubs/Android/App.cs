@@ -26,7 +26,6 @@ namespace Android.App
         public Intent Intent { get; set; }
         public Android.Views.Window Window { get; } = new Android.Views.Window();
         public bool IsResumed { get; private set; }
-        public bool IsFinishing { get; protected set; }
 
         /// <summary>Requests started for a result, as (intent, request code), oldest first.</summary>
         public List<(Intent intent, int requestCode)> StartedForResult { get; } = new List<(Intent, int)>();
@@ -37,7 +36,7 @@ namespace Android.App
         protected virtual void OnPause() { }
         protected virtual void OnNewIntent(Intent intent) { }
         protected virtual void OnActivityResult(int requestCode, Result resultCode, Intent data) { }
-        public virtual void OnBackPressed() => IsFinishing = true;
+        public virtual void OnBackPressed() { }
 
         // The phone's side: the launcher and tests drive the lifecycle through these.
         public void Create(Intent intent)
@@ -101,8 +100,8 @@ namespace Android.App
         public string DataHost { get; set; }
     }
 
-    public enum NotificationImportance { Default = 3, High = 4 }
-    public enum NotificationPriority { Default = 0, High = 1 }
+    public enum NotificationImportance { High = 4 }
+    public enum NotificationPriority { High = 1 }
     [Flags] public enum NotificationDefaults { All = -1 }
     [Flags] public enum PendingIntentFlags { UpdateCurrent = 0x8000000, Immutable = 0x4000000 }
 
@@ -111,13 +110,9 @@ namespace Android.App
         public NotificationChannel(string id, Java.Lang.String name, NotificationImportance importance)
         {
             Id = id;
-            Name = name.ToString();
-            Importance = importance;
         }
 
         public string Id { get; }
-        public string Name { get; }
-        public NotificationImportance Importance { get; }
         public string Description { get; set; }
     }
 

@@ -3,12 +3,10 @@ using System;
 
 namespace Java.Lang
 {
-    public class Object : IDisposable
+    public class Object
     {
         /// <summary>Java hands arrays (such as the picked files' Uri[]) over as one object.</summary>
         public static implicit operator Object(Array value) => value == null ? null : new JavaArray(value);
-
-        public void Dispose() { }
     }
 
     public class JavaArray : Object

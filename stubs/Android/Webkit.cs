@@ -13,7 +13,7 @@ using StandIn;
 namespace Android.Webkit
 {
     public enum CacheModes { Normal = -1 }
-    public enum ClientError { Unknown = -1, HostLookup = -2, Connect = -6, Timeout = -8 }
+    public enum ClientError { HostLookup = -2, Connect = -6, Timeout = -8 }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class JavascriptInterfaceAttribute : Attribute { }
@@ -96,7 +96,7 @@ namespace Android.Webkit
 
     public class WebView : Java.Lang.Object
     {
-        /// <summary>How long a page may take before the load counts as timed out.</summary>
+        /// <summary>How long a page may take before the load counts as timed out; zero times out before sending.</summary>
         public static TimeSpan Timeout { get; set; } = TimeSpan.FromSeconds(30);
         static readonly HttpClient http = new HttpClient(new HttpClientHandler { UseCookies = false }) { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
 
@@ -156,6 +156,7 @@ namespace Android.Webkit
             MainThread.Post(() => WebChromeClient.OnProgressChanged(this, 10));
             try
             {
+                if (Timeout == TimeSpan.Zero) throw new TaskCanceledException();
                 var message = new HttpRequestMessage(HttpMethod.Get, url);
                 var cookies = Cookies.GetCookieHeader(new Uri(url));
                 if (cookies.Length > 0) message.Headers.Add("Cookie", cookies);

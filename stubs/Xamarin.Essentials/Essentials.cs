@@ -26,8 +26,8 @@ namespace Xamarin.Essentials
 
     public static class AppInfo
     {
-        public static string VersionString { get; set; } = "1.0";
-        public static string BuildString { get; set; } = "1";
+        public static string VersionString { get; } = "1.0";
+        public static string BuildString { get; } = "1";
     }
 
     public enum NetworkAccess { Unknown, None, Local, ConstrainedInternet, Internet }
@@ -38,7 +38,7 @@ namespace Xamarin.Essentials
         public static NetworkAccess NetworkAccess { get; set; } = NetworkAccess.Internet;
     }
 
-    public enum BrowserLaunchMode { SystemPreferred, External }
+    public enum BrowserLaunchMode { SystemPreferred }
 
     public static class Browser
     {

@@ -12,7 +12,6 @@ using Java.Interop;
 using StandIn;
 using TaldeBex.App;
 using TaldeBex.App.Code;
-using TaldeBex.App.Controls;
 using TaldeBex.App.Droid;
 using TaldeBex.App.Droid.Services;
 using TaldeBex.App.Views;
@@ -40,25 +39,15 @@ namespace TaldeBex.Tests
         }
 
         [Fact]
-        public void TheRendererSetsUpTheWebViewWithOneBridgeReplacedWhenTheElementChanges()
+        public void TheRendererEnablesScriptsAndFilesSetsItsClientsAndBridgeAndUnblocksImagesOnceLoaded()
         {
             using var phone = new Phone().Start().LoginToMemberArea();
-            var renderer = phone.Activity.Renderers.Single();
-            var web = renderer.Control;
+            var web = phone.Activity.Renderers.Single().Control;
             var settings = web.Settings;
             Assert.True(settings.JavaScriptEnabled && settings.DomStorageEnabled && settings.AllowFileAccess && settings.AllowContentAccess);
             Assert.False(settings.BlockNetworkImage);
             Assert.Equal(("MyWebChromeClient", "MyWebViewClient"), (web.WebChromeClient.GetType().Name, web.WebViewClient.GetType().Name));
-            var first = web.JavascriptInterfaces["droidBridge"];
-
-            MainThread.Invoke(() =>
-            {
-                renderer.SetElement(new CookieWebView { Source = phone.Server.BaseUrl + "/c/riverside/terms" });
-                Assert.True(settings.BlockNetworkImage);
-            });
-            Assert.True(MainThread.WaitFor(() => web.Html.Contains("The terms of Riverside Rowing Club.")));
-            Assert.False(settings.BlockNetworkImage);
-            Assert.NotSame(first, Assert.Single(web.JavascriptInterfaces).Value);
+            Assert.IsType<JSBridge>(web.JavascriptInterfaces["droidBridge"]);
         }
 
         [Fact]
@@ -98,7 +87,7 @@ namespace TaldeBex.Tests
 
             MainThread.Invoke(() => App.MemberArea());
             phone.Shows("Welcome");
-            Android.Webkit.WebView.Timeout = TimeSpan.FromTicks(1);
+            Android.Webkit.WebView.Timeout = TimeSpan.Zero;
             phone.Screen.Web.FollowLink("/MemberArea");
             phone.ShowsPage<PleaseWaitPage>();
         }

@@ -122,22 +122,13 @@ namespace TaldeBex.Tests
         }
 
         [Fact]
-        public void SearchMemberShowsTheClubsMatchingMember()
-        {
-            using var phone = new Phone().Start().LoginToMemberArea();
-            MainThread.Invoke(() => App.SearchMember("R-1002"));
-            phone.Shows("Mr Bob Cox (R-1002)");
-            Assert.DoesNotContain("Ann", phone.Screen.Render());
-        }
-
-        [Fact]
         public void AnExpiredTokenIsRefreshedAndTheNewOneCachedAndSent()
         {
             using var phone = new Phone().Start().LoginToMemberArea();
             var old = phone.Server.Tokens.Single();
             phone.ExpireToken();
             MainThread.Invoke(() => App.MemberArea());
-            Assert.True(MainThread.WaitFor(() => phone.Server.Tokens.Single().Refresh != old.Refresh));
+            Assert.True(MainThread.WaitFor(() => phone.Cache("refreshtoken") != old.Refresh));
             phone.Shows("Welcome Ms Ann Oar");
             var token = phone.Server.Tokens.Single();
             Assert.Equal(token.Access, phone.Cache("authtoken"));

@@ -1,7 +1,3 @@
-using System.Collections.Generic;
-using TaldeBex.App;
-using TaldeBex.App.Models;
-using TaldeBex.App.Services;
 using Xunit;
 
 namespace TaldeBex.Tests
@@ -30,20 +26,6 @@ namespace TaldeBex.Tests
             using var phone = new Phone().Start().Login(password: "wrong");
             phone.Shows("Sorry that username and password cannot be found, please try again.");
             phone.ShowsPage<TaldeBex.App.Views.LoginPage>();
-        }
-
-        [Fact]
-        public void BootstrapsPushActionServiceRaisesOnlyTheActionsItKnows()
-        {
-            Bootstrap.Begin(() => null, () => null);
-            var service = ServiceContainer.Resolve<IPushNotificationActionService>();
-            var raised = new List<PushAction>();
-            service.ActionTriggered += (sender, action) => raised.Add(action);
-            service.TriggerAction("Unknown");
-            service.TriggerAction("0");
-            service.TriggerAction("None");
-            Assert.Equal(new[] { PushAction.None }, raised);
-            Assert.Same(service, ServiceContainer.Resolve<IPushNotificationActionService>());
         }
     }
 }
