@@ -97,14 +97,12 @@ namespace Android.Content
     {
         public const string ActionMain = "android.intent.action.MAIN";
         public const string ActionView = "android.intent.action.VIEW";
-        public const string ActionSend = "android.intent.action.SEND";
+        public const string ActionSendto = "android.intent.action.SENDTO";
         public const string ActionGetContent = "android.intent.action.GET_CONTENT";
         public const string ActionChooser = "android.intent.action.CHOOSER";
         public const string CategoryOpenable = "android.intent.category.OPENABLE";
         public const string CategoryDefault = "android.intent.category.DEFAULT";
         public const string CategoryBrowsable = "android.intent.category.BROWSABLE";
-        public const string ExtraSubject = "android.intent.extra.SUBJECT";
-        public const string ExtraText = "android.intent.extra.TEXT";
         public const string ExtraTitle = "android.intent.extra.TITLE";
         public const string ExtraIntent = "android.intent.extra.INTENT";
         public const string ExtraInitialIntents = "android.intent.extra.INITIAL_INTENTS";
@@ -146,7 +144,7 @@ namespace Android.Content
         public virtual void StartActivity(Intent intent)
         {
             lock (StartedIntents) StartedIntents.Add(intent);
-            Console.WriteLine("[phone] started " + (intent.Component?.Name ?? intent.Action));
+            Console.WriteLine("[phone] started " + (intent.Component?.Name ?? intent.Action) + (intent.Data != null ? " " + intent.Data : ""));
             if (intent.Component != null && Android.App.Activity.Current?.GetType() == intent.Component)
             {
                 Android.App.Activity.Current.Deliver(intent);

@@ -36,7 +36,12 @@ namespace Android.App
         protected virtual void OnPause() { }
         protected virtual void OnNewIntent(Intent intent) { }
         protected virtual void OnActivityResult(int requestCode, Result resultCode, Intent data) { }
-        public virtual void OnBackPressed() { }
+        /// <summary>With nothing left to go back to, the app leaves the screen until it is resumed.</summary>
+        public virtual void OnBackPressed()
+        {
+            Console.WriteLine("[phone] back leaves the app");
+            Pause();
+        }
 
         // The phone's side: the launcher and tests drive the lifecycle through these.
         public void Create(Intent intent)

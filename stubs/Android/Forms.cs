@@ -264,8 +264,12 @@ namespace Xamarin.Forms.Platform.Android
             return args.Cancel;
         }
 
-        internal void SendNavigated(string url, WebNavigationResult result) =>
-            ((IWebViewController)Element)?.SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, new UrlWebViewSource { Url = url }, url, result));
+        internal void SendNavigated(string url, WebNavigationResult result)
+        {
+            if (!(Element is IWebViewController element)) return;
+            element.CanGoBack = Control.CanGoBack();
+            element.SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, new UrlWebViewSource { Url = url }, url, result));
+        }
     }
 
     public class FormsWebViewClient : global::Android.Webkit.WebViewClient

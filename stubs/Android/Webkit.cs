@@ -40,12 +40,15 @@ namespace Android.Webkit
     public interface IWebResourceRequest
     {
         Android.Net.Uri Url { get; }
+        bool IsForMainFrame { get; }
     }
 
+    /// <summary>A request for a page: the web view fetches no sub-resources.</summary>
     public class WebResourceRequest : IWebResourceRequest
     {
         public WebResourceRequest(string url) { Url = Android.Net.Uri.Parse(url); }
         public Android.Net.Uri Url { get; }
+        public bool IsForMainFrame => true;
     }
 
     public class WebResourceResponse { }
@@ -140,7 +143,7 @@ namespace Android.Webkit
         /// <summary>A link followed in the page: the client may take it over, else it loads here.</summary>
         public void FollowLink(string href)
         {
-            var url = new Uri(new Uri(Url), href).ToString();
+            var url = new Uri(new Uri(Url), href).OriginalString;
             MainThread.Invoke(() =>
             {
                 if (!WebViewClient.ShouldOverrideUrlLoading(this, new WebResourceRequest(url)))

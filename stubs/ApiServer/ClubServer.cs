@@ -211,7 +211,7 @@ public class ClubServer : IAsyncDisposable
         {
             var club = Data.Clubs.FirstOrDefault(c => c.Id == clubId);
             if (ValidToken(request) == null) return Results.StatusCode(401);
-            if (club == null) return Results.Json(new { messages = "Unknown club" });
+            if (club == null) return Results.Json(new { messages = "Unknown club" }, statusCode: 404);
             return Results.Json(new { data = new { ClubId = club.Id, ClubLogo = club.Logo, ClubBackColour = club.BackColour, ClubTextColour = club.TextColour } });
         });
 

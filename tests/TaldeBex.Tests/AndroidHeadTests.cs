@@ -61,13 +61,14 @@ namespace TaldeBex.Tests
         }
 
         [Fact]
-        public void MailtoAndWhatsappLinksStartAPlainTextShareInsteadOfLoading()
+        public void MailtoAndWhatsappLinksStartTheirAppsWithTheLinkInsteadOfLoading()
         {
             using var phone = new Phone().Start().LoginToMemberArea();
             var page = phone.Screen.Web.Url;
             phone.Screen.Web.FollowLink("mailto:secretary@example.org");
             phone.Screen.Web.FollowLink("whatsapp://send?text=hello");
-            Assert.Equal(2, Context.StartedIntents.Count(i => i.Action == Intent.ActionSend && i.Type == "text/plain"));
+            Assert.Equal(new[] { (Intent.ActionSendto, "mailto:secretary@example.org"), (Intent.ActionView, "whatsapp://send?text=hello") },
+                Context.StartedIntents.Select(i => (i.Action, i.Data?.ToString())));
             Assert.Equal(page, phone.Screen.Web.Url);
             Assert.Empty(Xamarin.Essentials.Browser.Opened);
         }

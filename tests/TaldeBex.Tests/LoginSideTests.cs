@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net.Http;
 using System.Threading.Tasks;
 using StandIn;
 using TaldeBex.App;
@@ -208,7 +209,7 @@ namespace TaldeBex.Tests
         }
 
         [Fact]
-        public async Task ApiHelperGetPrefixesApiAndTurnsEmptyAndNonJsonBodiesIntoErrors()
+        public async Task ApiHelperGetPrefixesApiAndTurnsEmptyNonJsonAndErrorStatusBodiesIntoErrors()
         {
             using var phone = new Phone().Start().LoginToMemberArea();
             var settings = await ApiHelper.Get("/club/settings?clubId=1", phone.Cache("authtoken"));
@@ -218,6 +219,8 @@ namespace TaldeBex.Tests
             Assert.Equal("Not authorized", unauthorized.Message);
             var html = await Assert.ThrowsAsync<Exception>(() => ApiHelper.Get("/../c/riverside/terms"));
             Assert.StartsWith("<html>", html.Message);
+            var notFound = await Assert.ThrowsAsync<HttpRequestException>(() => ApiHelper.Get("/club/settings?clubId=99", phone.Cache("authtoken")));
+            Assert.Contains("404", notFound.Message);
         }
     }
 }

@@ -36,6 +36,8 @@ namespace TaldeBex.App.Code
             // An empty body counts as unauthorized whatever the status code, so this runs before
             // any parse attempt.
             if (string.IsNullOrEmpty(requestString)) throw new Exception("Not authorized");
+            // Any other error status fails too, whatever its body holds.
+            response.EnsureSuccessStatusCode();
 
             try
             {
@@ -203,8 +205,10 @@ namespace TaldeBex.App.Code
                 var obj = JObject.Parse(result);
 
                 obj.TryGetValue("messages", out var messages);
-                // The raw "messages" token text is returned as the error. A response without it
-                // returns null, which callers read as success.
+                // Without "messages", an error status fails like a network failure below.
+                if (messages == null) response.EnsureSuccessStatusCode();
+                // The raw "messages" token text is returned as the error. A success response
+                // without it returns null, which callers read as success.
                 error = messages != null ? messages.ToString() : null;
             }
             catch (Exception ex)

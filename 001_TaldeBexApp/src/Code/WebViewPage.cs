@@ -101,6 +101,8 @@ namespace TaldeBex.App.Code
 
         protected override bool OnBackButtonPressed()
         {
+            // Without an earlier page the press goes on to the default handling, which leaves the page.
+            if (!webview.CanGoBack) return base.OnBackButtonPressed();
             webview.GoBack();
             return true;
         }

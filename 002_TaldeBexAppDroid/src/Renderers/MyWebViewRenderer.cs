@@ -102,24 +102,18 @@ namespace TaldeBex.App.Droid.Renderers
         {
             var url = request.Url.ToString();
 
-            // Any URL containing mailto: opens a plain-text share sheet with an empty subject. The
-            // address and body are not passed along.
+            // Any URL containing mailto: goes to the mail app with its address, subject and body.
             if (url.Contains("mailto:"))
             {
-                Intent intent = new Intent(Intent.ActionSend);
-                intent.SetType("text/plain");
-                intent.PutExtra(Intent.ExtraSubject, "");
+                Intent intent = new Intent(Intent.ActionSendto, request.Url);
                 view.Context.StartActivity(intent);
                 return true;
             }
 
-            // whatsapp: links also open a generic share sheet with empty text, not the linked
-            // chat.
+            // whatsapp: links open the app they name with the linked chat or text.
             if (url.Contains("whatsapp:"))
             {
-                Intent intent = new Intent(Intent.ActionSend);
-                intent.SetType("text/plain");
-                intent.PutExtra(Intent.ExtraText, "");
+                Intent intent = new Intent(Intent.ActionView, request.Url);
                 view.Context.StartActivity(intent);
                 return true;
             }
@@ -131,9 +125,9 @@ namespace TaldeBex.App.Droid.Renderers
         {
             if (error != null)
             {
-                // A timeout on any resource, including third-party ones, triggers an app-level
-                // retry.
-                if (error.ErrorCode == ClientError.Timeout)
+                // A timeout of the page itself triggers an app-level retry; one of its resources,
+                // such as a third-party image, does not.
+                if (error.ErrorCode == ClientError.Timeout && request.IsForMainFrame)
                 {
                     ((MainApp) Xamarin.Forms.Application.Current).Retry();
                 }
