@@ -43,13 +43,13 @@ namespace TaldeBex.App
 			// EnsureValidToken yields an expiry time. A future time opens the page. Any other
 			// value above DateTime.MinValue shows the wait page. DateTime.MinValue returns to
 			// login.
-			var checkToken = await BaseContentPage.EnsureValidToken(false);
+			var tokenExpiry = await BaseContentPage.EnsureValidToken(false);
 
-			if (checkToken > DateTime.UtcNow)
+			if (tokenExpiry > DateTime.UtcNow)
 			{
 				MainPage = new MasterPage(new MemberAreaPage());
 			}
-			else if (checkToken > DateTime.MinValue)
+			else if (tokenExpiry > DateTime.MinValue)
 			{
 				Retry();
 			}
@@ -61,13 +61,13 @@ namespace TaldeBex.App
 
 		public async void SearchMember(string code)
 		{
-			var checkToken = await BaseContentPage.EnsureValidToken(false);
+			var tokenExpiry = await BaseContentPage.EnsureValidToken(false);
 
-			if (checkToken > DateTime.UtcNow)
+			if (tokenExpiry > DateTime.UtcNow)
 			{
 				MainPage = new MasterPage(new SearchResultPage(code));
 			}
-			else if (checkToken > DateTime.MinValue)
+			else if (tokenExpiry > DateTime.MinValue)
 			{
 				Retry();
 			}
@@ -112,16 +112,16 @@ namespace TaldeBex.App
 			var redirectUrl = BaseContentPage.RedirectPath;
 			if (redirectUrl != null)
 			{
-				var checkToken = await BaseContentPage.EnsureValidToken(false);
+				var tokenExpiry = await BaseContentPage.EnsureValidToken(false);
 
-				if (checkToken > DateTime.UtcNow)
+				if (tokenExpiry > DateTime.UtcNow)
 				{
 					BaseContentPage.RedirectPath = null;
 					var memberArea = new MemberAreaPage();
 					memberArea.SetUrl(redirectUrl, null);
 					MainPage = new MasterPage(memberArea);
 				}
-				else if (checkToken > DateTime.MinValue)
+				else if (tokenExpiry > DateTime.MinValue)
 				{
 					Retry();
 				}

@@ -122,12 +122,12 @@ namespace TaldeBex.App.Code
                     {
                         try
                         {
-                            Dictionary<string, string> kvpl = new Dictionary<string, string>();
-                            kvpl.Add("username", username);
-                            kvpl.Add("device", DeviceInstallation != null ? JsonConvert.SerializeObject(DeviceInstallation) : null);
-                            kvpl.Add("brandedAppUrl", BrandedApp);
+                            Dictionary<string, string> formContent = new Dictionary<string, string>();
+                            formContent.Add("username", username);
+                            formContent.Add("device", DeviceInstallation != null ? JsonConvert.SerializeObject(DeviceInstallation) : null);
+                            formContent.Add("brandedAppUrl", BrandedApp);
 
-                            HttpResponseMessage response = await ApiHelper.Post("/api/token/refreshloginsecure", new FormUrlEncodedContent(kvpl), refreshToken);
+                            HttpResponseMessage response = await ApiHelper.Post("/api/token/refreshloginsecure", new FormUrlEncodedContent(formContent), refreshToken);
                             if (response.IsSuccessStatusCode)
                             {
                                 string json = await response.Content.ReadAsStringAsync();
@@ -306,14 +306,14 @@ namespace TaldeBex.App.Code
             {
                 try
                 {
-                    Dictionary<string, string> kvpl = new Dictionary<string, string>
+                    Dictionary<string, string> formContent = new Dictionary<string, string>
                     {
                         { "clubId", await ClubSettingsService.Settings.GetClubId() },
                         { "code", "App" },
                         { "message", $"[{logLine}]" }
                     };
 
-                    await ApiHelper.Post("/api/club/debuglog", new FormUrlEncodedContent(kvpl));
+                    await ApiHelper.Post("/api/club/debuglog", new FormUrlEncodedContent(formContent));
                 }
                 catch (Exception)
                 {

@@ -130,13 +130,14 @@ namespace TaldeBex.App.Views
         // Attempt to login with given password
         private async void loginButton_Clicked(object sender, EventArgs e)
         {
-            string token = await ApiHelper.Login(username, passwordBox.Text);
-            // A null token leaves the page unchanged; only a non-null token reaches app.Login.
-            if (token != null)
+            string error = await ApiHelper.Login(username, passwordBox.Text);
+            // Null means ApiHelper.Login succeeded and opened the member area; an error goes to
+            // app.Login, which shows it on a new login page.
+            if (error != null)
             {
                 // The cast throws InvalidCastException unless the running Application is MainApp.
                 MainApp app = (MainApp)Application.Current; // Get main Application object
-                app.Login(token);
+                app.Login(error);
             }
         }
 

@@ -44,7 +44,7 @@ namespace TaldeBex.App.Views
                 };
                 layout.Children.Add(header);
 
-                Button backButton = new Button
+                Button retryButton = new Button
                 {
                     Text = "Retry",
                     CornerRadius = 5,
@@ -56,9 +56,7 @@ namespace TaldeBex.App.Views
                     WidthRequest = 140,
                     HorizontalOptions = LayoutOptions.Center
                 };
-                // Although it is named backButton, this is the Retry button, wired to
-                // retryButton_Clicked.
-                layout.Children.Add(ActionButton(backButton, retryButton_Clicked));
+                layout.Children.Add(ActionButton(retryButton, retryButton_Clicked));
 
                 Label description = new Label
                 {
