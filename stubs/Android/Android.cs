@@ -11,7 +11,7 @@ namespace Android.OS
 {
     public class Bundle { }
 
-    public enum BuildVersionCodes { O = 26, Tiramisu = 33 }
+    public enum BuildVersionCodes { Lollipop = 21, O = 26, Tiramisu = 33 }
 
     public static class Build
     {

@@ -214,7 +214,7 @@ namespace TaldeBex.App.Droid.Renderers
 
         public override void OnPermissionRequest(PermissionRequest request)
         {
-            if ((int)Build.VERSION.SdkInt >= 21)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
             {
                 // The grant or deny call is posted to the UI thread. Only pages whose host matches
                 // the BaseUrl host get the requested resources, such as the camera.

@@ -107,7 +107,6 @@ namespace TaldeBex.App.Code
                             // access_token is treated as failed credentials.
                             if (token == null)
                             {
-                                obj.TryGetValue("messages", out var messages);
                                 BaseContentPage.ClearLoginCache();
                                 errorText = failMsg;
                             }
